@@ -18,7 +18,9 @@ namespace KioskLauncher
 
             try
             {
+#if NETCOREAPP
                 Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 if (!EnsureWebView2()) return;

@@ -371,7 +371,7 @@ public class MainForm : Form
             var l2 = doc.TryGetProperty("line2", out var b) ? b.GetString() : "";
             var res = await Task.Run(() => Vfd.Write(port, baud, protocol, encoding, cols, l1, l2));
             if (requestId != null)
-                PostJson(new { type = "vfd-write-result", requestId, ok = res.ok, error = res.error });
+                PostJson(new { type = "vfd-write-result", requestId, ok = res.ok, error = res.msg });
             return;
         }
     }
@@ -498,7 +498,7 @@ public class MainForm : Form
 
             if (!string.IsNullOrWhiteSpace(printerName))
             {
-                doc.PrinterSettings.PrinterName = printerName;
+                try { doc.PrinterSettings.PrinterName = printerName; } catch (NullReferenceException) { } // Mono: так отвечает на неизвестное имя
                 if (!doc.PrinterSettings.IsValid)
                     return (false, "Принтер «" + printerName + "» не найден в Windows");
             }
