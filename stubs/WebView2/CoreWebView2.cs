@@ -15,8 +15,7 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2PrintStatus
     {
         Succeeded,
-        PrinterUnavailable,
-        OtherError
+        PrinterUnavailable
     }
 
     public class CoreWebView2EnvironmentOptions
