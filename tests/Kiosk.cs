@@ -86,7 +86,7 @@ namespace KioskLauncher.Tests
         {
             var until = DateTime.UtcNow + Wait;
             var seen = new StringBuilder();
-            while (_lines.TryTake(out var line, Remaining(until)))
+            while (_lines.TryTake(out var line, TimeSpan.FromTicks(Math.Max(0, (until - DateTime.UtcNow).Ticks))))
             {
                 if (match(line))
                     return line;
@@ -139,12 +139,6 @@ namespace KioskLauncher.Tests
         {
             Assert.True(_mono.WaitForExit((int)Wait.TotalMilliseconds), "программа не завершилась");
             return _mono.ExitCode;
-        }
-
-        private static TimeSpan Remaining(DateTime until)
-        {
-            var left = until - DateTime.UtcNow;
-            return left > TimeSpan.Zero ? left : TimeSpan.Zero;
         }
 
         public void Dispose()
