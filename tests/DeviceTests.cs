@@ -59,6 +59,26 @@ namespace KioskLauncher.Tests
             Assert.Equal(new byte[] { 0x00, 0x11 }, new[] { hedgehog[37], hedgehog[38] });
             Assert.All(packets[1].Skip(3 + 64).Take(3 * 64), b => Assert.Equal(0, b));
 
+            // Ответ на первый пакет потерян: повтор и следующий пакет подтверждены. Закрытый порт — не подтверждение.
+            using var lossy = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            int lossyPort = ((IPEndPoint)lossy.Client.LocalEndPoint).Port;
+            _ = Task.Run(() =>
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    var from = new IPEndPoint(IPAddress.Any, 0);
+                    lossy.Receive(ref from);
+                    if (i > 0) lossy.Send(new byte[] { 0x06 }, 1, from);
+                }
+            });
+            string items = ",\"items\":[{\"goodId\":1},{\"goodId\":2},{\"goodId\":3},{\"goodId\":4},{\"goodId\":5}]}";
+            answer = kiosk.Ask("{\"type\":\"scale-send-plu\",\"requestId\":\"s3\",\"ip\":\"127.0.0.1\",\"port\":" + lossyPort + items);
+            Assert.Equal(5, answer.GetProperty("succeeded").GetArrayLength());
+            Assert.Empty(answer.GetProperty("failed").EnumerateArray());
+            lossy.Dispose();
+            answer = kiosk.Ask("{\"type\":\"scale-send-plu\",\"requestId\":\"s4\",\"ip\":\"127.0.0.1\",\"port\":" + lossyPort + items);
+            Assert.False(answer.GetProperty("ok").GetBoolean());
+
             answer = kiosk.Ask("{\"type\":\"scale-send-plu\",\"requestId\":\"s2\",\"items\":[]}");
             Assert.False(answer.GetProperty("ok").GetBoolean());
             Assert.Equal("Не указан IP весов", answer.GetProperty("error").GetString());

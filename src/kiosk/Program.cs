@@ -327,6 +327,8 @@ namespace KioskLauncher
             using (var udp = new System.Net.Sockets.UdpClient())
             {
                 udp.Connect(System.Net.IPAddress.Parse(ip.Trim()), port > 0 ? port : 5001);
+                // Один приём на все попытки: опоздавший ответ не должен достаться чужому ожиданию.
+                System.Threading.Tasks.Task<System.Net.Sockets.UdpReceiveResult> recvTask = null;
                 for (int i = 0; i < items.Count; i += 4)
                 {
                     var batch = items.GetRange(i, Math.Min(4, items.Count - i));
@@ -351,12 +353,15 @@ namespace KioskLauncher
                     packet[pl.Length + 1] = chk[1];
 
                     bool acked = false;
+                    // Ответ, пришедший до отправки пакета, относится к прежнему пакету.
+                    if (recvTask != null && recvTask.IsCompleted) recvTask = null;
                     for (int attempt = 0; attempt <= 3 && !acked; attempt++)
                     {
                         await udp.SendAsync(packet, packet.Length);
-                        var recvTask = udp.ReceiveAsync();
+                        if (recvTask == null) recvTask = udp.ReceiveAsync();
                         var completed = await System.Threading.Tasks.Task.WhenAny(recvTask, System.Threading.Tasks.Task.Delay(2500));
-                        if (completed == recvTask) acked = true;
+                        // Ошибка приёма (например, порт закрыт) — не подтверждение.
+                        if (completed == recvTask) { acked = recvTask.Status == System.Threading.Tasks.TaskStatus.RanToCompletion; recvTask = null; }
                     }
 
                     if (acked)
