@@ -170,7 +170,7 @@ public class MainForm : Form
 
             try
             {
-                var list = new System.Collections.Generic.List<string>();
+                var list = new List<string>();
                 foreach (string p in PrinterSettings.InstalledPrinters)
                     list.Add(p);
 
@@ -290,7 +290,7 @@ public class MainForm : Form
                     ? portEl.GetInt32() : 5001;
                 var startPlu = doc.TryGetProperty("startPlu", out var sp) && sp.ValueKind == JsonValueKind.Number
                     ? sp.GetInt32() : 1;
-                var items = new System.Collections.Generic.List<PluItem>();
+                var items = new List<PluItem>();
                 if (doc.TryGetProperty("items", out var arr) && arr.ValueKind == JsonValueKind.Array)
                 {
                     foreach (var it in arr.EnumerateArray())
@@ -426,7 +426,7 @@ public class MainForm : Form
                 StartPosition = FormStartPosition.Manual,
                 Bounds = target.Bounds,
                 ShowInTaskbar = false,
-                BackColor = System.Drawing.Color.Black
+                BackColor = Color.Black
             };
             var web = new WebView2 { Dock = DockStyle.Fill };
             form.Controls.Add(web);
@@ -458,7 +458,7 @@ public class MainForm : Form
     {
         try
         {
-            var payload = System.Text.Json.JsonSerializer.Serialize(new
+            var payload = JsonSerializer.Serialize(new
             {
                 type = resultType,
                 requestId,
@@ -561,8 +561,6 @@ public class MainForm : Form
 
         int bytesPerRow = (widthPx + 7) / 8;
 
-        var encoding = System.Text.Encoding.ASCII;
-
         string header =
             $"SIZE {widthMm.ToString(System.Globalization.CultureInfo.InvariantCulture)} mm, " +
               $"{heightMm.ToString(System.Globalization.CultureInfo.InvariantCulture)} mm\r\n" +
@@ -570,10 +568,8 @@ public class MainForm : Form
             $"DENSITY {Math.Min(15, Math.Max(0, density))}\r\n" +
             $"SPEED {Math.Min(10, Math.Max(1, speed))}\r\n";
 
-        string clsCmd = "CLS\r\n";
-
-        var headerBytes = encoding.GetBytes(
-            header + clsCmd +
+        var headerBytes = System.Text.Encoding.ASCII.GetBytes(
+            header + "CLS\r\n" +
             $"BITMAP 0,0,{bytesPerRow},{heightPx},0,");
 
         var footerBytes = System.Text.Encoding.ASCII.GetBytes("\r\nPRINT 1\r\n");

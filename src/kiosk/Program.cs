@@ -158,11 +158,10 @@ namespace KioskLauncher
                 return;
             }
 
-            string hint = "";
             try
             {
                 MessageBox.Show(
-                    "Renvitro не смог запуститься." + hint + (logPath != null ? "\n\nПодробности записаны в файл:\n" + logPath : "") + "\n\n" + (ex == null ? "" : ex.Message),
+                    "Renvitro не смог запуститься." + (logPath != null ? "\n\nПодробности записаны в файл:\n" + logPath : "") + "\n\n" + (ex == null ? "" : ex.Message),
                     "Renvitro", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             catch
@@ -199,12 +198,12 @@ namespace KioskLauncher
         [System.Runtime.InteropServices.DllImport("winspool.drv", EntryPoint = "WritePrinter", SetLastError = true)]
         private static extern bool WritePrinter(IntPtr hPrinter, IntPtr pBytes, int dwCount, out int dwWritten);
         [System.Runtime.InteropServices.DllImport("winspool.drv", EntryPoint = "GetDefaultPrinter", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-        private static extern bool GetDefaultPrinter(System.Text.StringBuilder pszBuffer, ref int size);
+        private static extern bool GetDefaultPrinter(StringBuilder pszBuffer, ref int size);
 
         public static string GetDefaultPrinterName()
         {
             int size = 256;
-            var sb = new System.Text.StringBuilder(size);
+            var sb = new StringBuilder(size);
             if (!GetDefaultPrinter(sb, ref size)) return null;
             return sb.ToString();
         }
@@ -258,8 +257,8 @@ namespace KioskLauncher
 
     public class PluResult
     {
-        public System.Collections.Generic.List<(long goodId, int plu)> Succeeded = new System.Collections.Generic.List<(long, int)>();
-        public System.Collections.Generic.List<long> Failed = new System.Collections.Generic.List<long>();
+        public List<(long goodId, int plu)> Succeeded = new List<(long, int)>();
+        public List<long> Failed = new List<long>();
         public bool StoppedEarly;
     }
 
@@ -271,7 +270,7 @@ namespace KioskLauncher
             var b = new byte[str.Length];
             for (int i = 0; i < str.Length; i++)
             {
-                int c = (int)str[i];
+                int c = str[i];
                 if (c < 128) b[i] = (byte)c;
                 else if (c == 0x0401) b[i] = 0xA8;
                 else if (c == 0x0451) b[i] = 0xB8;
@@ -422,12 +421,12 @@ namespace KioskLauncher
 
         static Vfd()
         {
-            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         }
 
         private static string Translit(string s)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             string src = s ?? "";
             for (int i = 0; i < src.Length; i++)
             {
@@ -481,11 +480,11 @@ namespace KioskLauncher
                         _key = key;
                     }
 
-                    System.Text.Encoding enc = encoding == "cp866" ? System.Text.Encoding.GetEncoding(866) : (encoding == "cp1251" ? System.Text.Encoding.GetEncoding(1251) : System.Text.Encoding.ASCII);
+                    Encoding enc = encoding == "cp866" ? Encoding.GetEncoding(866) : (encoding == "cp1251" ? Encoding.GetEncoding(1251) : Encoding.ASCII);
                     byte[] b1 = enc.GetBytes(Fit(line1, cols, encoding));
                     byte[] b2 = enc.GetBytes(Fit(line2, cols, encoding));
 
-                    using (var ms = new System.IO.MemoryStream())
+                    using (var ms = new MemoryStream())
                     {
                         if (protocol == "plain")
                         {
