@@ -312,7 +312,7 @@ public class MainForm : Form
                     type = "scale-send-plu-result",
                     requestId,
                     ok = true,
-                    succeeded = pluResult.Succeeded.ConvertAll(x => new { goodId = x.Item1, plu = x.Item2 }),
+                    succeeded = pluResult.Succeeded.ConvertAll(x => new { x.goodId, x.plu }),
                     failed = pluResult.Failed.ConvertAll(id => new { goodId = id }),
                     stoppedEarly = pluResult.StoppedEarly
                 });
